@@ -16,8 +16,10 @@ namespace ValheimPinSize.Tests
 	{
 		public static readonly string ConfigPath = Directory.CreateTempSubdirectory("ValheimPinSize").FullName;
 		public static readonly string ConfigFile = Path.Combine(ConfigPath, "garlano.ValheimPinSize.cfg");
+		public static readonly string LocalizationCopy = Path.Combine(ConfigPath, "ValheimPinSize", "Localization", "English.yaml");
 		public static readonly string LoadLog;
 		public static readonly string LoadedConfig;
+		public static readonly string LoadedLocalization;
 
 		static Host()
 		{
@@ -30,6 +32,7 @@ namespace ValheimPinSize.Tests
 			Console.SetOut(console);
 			LoadLog = log.ToString();
 			LoadedConfig = File.ReadAllText(ConfigFile);
+			LoadedLocalization = File.ReadAllText(LocalizationCopy);
 		}
 	}
 

@@ -3,10 +3,32 @@
 // Not the game: no world, no map drawing, no real settings behind the menu's controls.
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Valheim.SettingsGui;
+
+namespace Valheim
+{
+	public class Localization
+	{
+		private readonly Dictionary<string, string> m_words = new Dictionary<string, string>();
+
+		public static Localization Instance { get; } = new Localization();
+
+		public void AddWord(string key, string value)
+		{
+			m_words[key] = value;
+		}
+
+		// Each registered $key is replaced by its word; unknown tokens are left as they are.
+		public string Localize(string text)
+		{
+			return Regex.Replace(text, @"\$(\w+)", match => m_words.TryGetValue(match.Groups[1].Value, out string word) ? word : match.Value);
+		}
+	}
+}
 
 namespace Valheim.SettingsGui
 {
