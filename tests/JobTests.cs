@@ -47,4 +47,48 @@ namespace ValheimPinSize.Tests
 			Assert.Equal("$mod_pinsize_empty", Valheim.Localization.Instance.Localize("$mod_pinsize_empty"));
 		}
 	}
+
+	public class PinTests : PluginTest
+	{
+		private static float Size(Minimap.PinData pin)
+		{
+			Assert.Equal(pin.m_uiElement.sizeDelta.x, pin.m_uiElement.sizeDelta.y);
+			return pin.m_uiElement.sizeDelta.x;
+		}
+
+		[Fact]
+		public void Frame_SizesPinsByMap_DoubledWorldSizeAndPulse()
+		{
+			var minimap = new GameObject("Minimap").AddComponent<Minimap>();
+			var small = minimap.AddPin(false);
+			var big = minimap.AddPin(true);
+			var doubled = minimap.AddPin(true, doubleSize: true);
+			var world = minimap.AddPin(true, worldSize: 200f);
+			var animated = minimap.AddPin(false, animate: true);
+			Engine.RunFrame();
+			Assert.Equal(32f, Size(small));
+			Assert.Equal(48f, Size(big));
+			Assert.Equal(96f, Size(doubled));
+			Assert.Equal(200f, Size(world));
+			Assert.Equal(32f * (0.8f + MathF.Sin(Time.time * 5f) * 0.2f), Size(animated), 4);
+		}
+
+		[Fact]
+		public void ZoomedOut_ShrinksBigMapPinsOnly_DownToTheMinimum_UnlessTurnedOff()
+		{
+			var minimap = new GameObject("Minimap").AddComponent<Minimap>();
+			var small = minimap.AddPin(false);
+			var big = minimap.AddPin(true);
+			minimap.SetZoom(0.65f);
+			Engine.RunFrame();
+			Assert.Equal(31.2f, Size(big), 3);
+			Assert.Equal(32f, Size(small));
+			minimap.SetZoom(1.5f);
+			Engine.RunFrame();
+			Assert.Equal(48f * 0.3f, Size(big), 3);
+			Plugin.EnableZoomScaling.Value = false;
+			Engine.RunFrame();
+			Assert.Equal(48f, Size(big));
+		}
+	}
 }
