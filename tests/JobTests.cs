@@ -91,4 +91,126 @@ namespace ValheimPinSize.Tests
 			Assert.Equal(48f, Size(big));
 		}
 	}
+
+	public class SettingsTabTests : PluginTest
+	{
+		private static string Text(Transform row, string child)
+		{
+			return row.Find(child).GetComponentsInChildren<TMP_Text>(true)[0].text;
+		}
+
+		[Fact]
+		public void Open_AddsThePinSizeTabOnce()
+		{
+			var settings = OpenSettings();
+			var tab = PinSizeTab(settings);
+			Assert.Equal("ValheimPinSizeTabButton", tab.m_button.name);
+			Assert.Null(tab.m_button.transform.Find("KeyHint"));
+			Assert.All(tab.m_button.GetComponentsInChildren<TMP_Text>(true), label => Assert.Equal("Pin Size", label.text));
+			Assert.False(tab.m_page.gameObject.activeSelf);
+			var minimapRow = Row(settings, "ValheimPinSize_MinimapRow");
+			Assert.Equal(new[] { "Minimap pin size", "32" }, new[] { Text(minimapRow, "Title"), Text(minimapRow, "Value") });
+			var bigMapRow = Row(settings, "ValheimPinSize_BigMapRow");
+			Assert.Equal(new[] { "Big map pin size", "48" }, new[] { Text(bigMapRow, "Title"), Text(bigMapRow, "Value") });
+			var checkboxRow = Row(settings, "CheckboxRow");
+			Assert.Equal(new[] { "Enable zoom scaling (big map)", "✓" }, new[] { Text(checkboxRow, "CheckboxTitle"), Text(checkboxRow, "ZoomCheckbox") });
+			Assert.Empty(tab.m_page.GetComponentsInChildren<SettingsTooltip>(true));
+			settings.Close();
+			settings.Open();
+			Assert.Equal(2, settings.GetComponentInChildren<TabHandler>().m_tabs.Count);
+			Assert.Single(tab.m_button.transform.parent.GetComponentsInChildren<Button>(true), button => button.name == "ValheimPinSizeTabButton");
+		}
+
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void Open_LeavesTheMenuAlone_WithoutTemplateTextOrButtons(bool removeText)
+		{
+			var settings = Settings.Create();
+			var page = settings.gameObject.GetComponentInChildren<TabHandler>(true).m_tabs[0].m_page;
+			if (removeText)
+				foreach (var text in new[] { page.Find("Title"), page.Find("Resolution").Find("Label") })
+					text.GetComponent<TMP_Text>().text = "";
+			else
+				foreach (var button in new[] { "Left", "Right" })
+					UnityEngine.Object.Destroy(page.Find("Resolution").Find(button).gameObject);
+			settings.Open();
+			Assert.Single(settings.GetComponentInChildren<TabHandler>().m_tabs);
+			Assert.DoesNotContain(settings.GetComponentsInChildren<Button>(true), button => button.name == "ValheimPinSizeTabButton");
+		}
+
+		[Fact]
+		public void Steppers_StepTheirSetting_SaveIt_AndTheNextFrameUsesIt()
+		{
+			var settings = OpenSettings();
+			var minimap = new GameObject("Minimap").AddComponent<Minimap>();
+			var pin = minimap.AddPin(false);
+			var minimapRow = Row(settings, "ValheimPinSize_MinimapRow");
+			Click(minimapRow, "Plus");
+			Assert.Equal("33", Text(minimapRow, "Value"));
+			Assert.Contains("MinimapPinSize = 33", File.ReadAllText(Host.ConfigFile));
+			Engine.RunFrame();
+			Assert.Equal(33f, pin.m_uiElement.sizeDelta.x);
+			var bigMapRow = Row(settings, "ValheimPinSize_BigMapRow");
+			Click(bigMapRow, "Minus");
+			Assert.Equal("47", Text(bigMapRow, "Value"));
+			Assert.Equal(47f, Plugin.BigMapPinSize.Value);
+		}
+
+		[Fact]
+		public void Steppers_RoundFirst_AndHoldWithin8To128()
+		{
+			var row = Row(OpenSettings(), "ValheimPinSize_MinimapRow");
+			Plugin.MinimapPinSize.Value = 32.6f;
+			Click(row, "Plus");
+			Assert.Equal(34f, Plugin.MinimapPinSize.Value);
+			Plugin.MinimapPinSize.Value = 8f;
+			Click(row, "Minus");
+			Assert.Equal("8", Text(row, "Value"));
+			Plugin.MinimapPinSize.Value = 128f;
+			Click(row, "Plus");
+			Assert.Equal("128", Text(row, "Value"));
+		}
+
+		[Fact]
+		public void Checkbox_TogglesZoomScaling_WithGlyphTintAndSave()
+		{
+			var row = Row(OpenSettings(), "CheckboxRow");
+			var checkbox = row.Find("ZoomCheckbox");
+			Click(row, "ZoomCheckbox");
+			Assert.False(Plugin.EnableZoomScaling.Value);
+			Assert.Equal("", Text(row, "ZoomCheckbox"));
+			Assert.Equal(new UnityEngine.Color(0.3f, 0.3f, 0.3f), checkbox.GetComponent<Image>().color);
+			Assert.Contains("EnableZoomScaling = false", File.ReadAllText(Host.ConfigFile));
+			Click(row, "ZoomCheckbox");
+			Assert.True(Plugin.EnableZoomScaling.Value);
+			Assert.Equal("✓", Text(row, "ZoomCheckbox"));
+			Assert.Equal(new UnityEngine.Color(0.8f, 0.9f, 1f), checkbox.GetComponent<Image>().color);
+		}
+
+		[Fact]
+		public void Tab_KeepsItsLabels_ClosesOnOk_AndWorksAfterBack()
+		{
+			var settings = OpenSettings();
+			var tab = PinSizeTab(settings);
+			var labels = tab.m_button.GetComponentsInChildren<TMP_Text>(true);
+			foreach (var label in labels) label.text = "$mod_pinsize_tab_name";
+			settings.SelectTab(1);
+			Assert.True(tab.m_page.gameObject.activeSelf);
+			Assert.False(settings.GetComponentInChildren<TabHandler>().m_tabs[0].m_page.gameObject.activeSelf);
+			Assert.All(labels, label => Assert.Equal("Pin Size", label.text));
+			labels[0].text = "Graphics";
+			Engine.RunFrame();
+			Assert.Equal("Pin Size", labels[0].text);
+			Click(settings.transform, "Ok");
+			Assert.False(settings.gameObject.activeSelf);
+			settings.Open();
+			settings.SelectTab(1);
+			Click(settings.transform, "Back");
+			Assert.False(settings.gameObject.activeSelf);
+			settings.Open();
+			Click(Row(settings, "ValheimPinSize_MinimapRow"), "Plus");
+			Assert.Equal(33f, Plugin.MinimapPinSize.Value);
+		}
+	}
 }
