@@ -3,6 +3,7 @@
 // Not the game: no world, no map drawing, no real settings behind the menu's controls.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine;
@@ -65,22 +66,21 @@ public class Minimap : MonoBehaviour
 
 	private void Awake()
 	{
-		m_pinRootSmall = AddRoot("PinRootSmall");
-		m_pinRootLarge = AddRoot("PinRootLarge");
+		m_pinRootSmall = AddRect(transform, "PinRootSmall");
+		m_pinRootLarge = AddRect(transform, "PinRootLarge");
 	}
 
-	private RectTransform AddRoot(string name)
+	private static RectTransform AddRect(Transform parent, string name)
 	{
-		var root = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
-		root.SetParent(transform, false);
-		return root;
+		var rect = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
+		rect.SetParent(parent, false);
+		return rect;
 	}
 
 	public PinData AddPin(bool bigMap, bool doubleSize = false, float worldSize = 0f, bool animate = false)
 	{
 		var pin = new PinData { m_doubleSize = doubleSize, m_worldSize = worldSize, m_animate = animate };
-		pin.m_uiElement = new GameObject("Pin", typeof(RectTransform), typeof(Image)).GetComponent<RectTransform>();
-		pin.m_uiElement.SetParent(bigMap ? m_pinRootLarge : m_pinRootSmall, false);
+		pin.m_uiElement = AddRect(bigMap ? m_pinRootLarge : m_pinRootSmall, "Pin");
 		m_pins.Add(pin);
 		return pin;
 	}
@@ -159,9 +159,7 @@ public class Settings : MonoBehaviour
 
 	private static GameObject AddChild(Transform parent, string name, params Type[] components)
 	{
-		var child = new GameObject(name, typeof(RectTransform));
-		foreach (var type in components)
-			child.AddComponent(type);
+		var child = new GameObject(name, components.Append(typeof(RectTransform)).ToArray());
 		child.transform.SetParent(parent, false);
 		return child;
 	}
