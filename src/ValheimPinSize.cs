@@ -194,6 +194,7 @@ namespace ValheimPinSize
 		}
 
 		internal static UnityEngine.UI.Button TabButton;
+		internal static string TabLabel = "Pin Size";
 
 		public void Initialize()
 		{
@@ -215,6 +216,7 @@ namespace ValheimPinSize
 						if (!string.IsNullOrEmpty(tryResolve) && tryResolve != "$mod_pinsize_tab_name")
 							resolved = tryResolve;
 					}
+					TabLabel = resolved;
 					// Children named KeyHint or Text are left as they are.
 					foreach (var txt in TabButton.GetComponentsInChildren<TMP_Text>(true))
 						if (txt.name != "KeyHint" && txt.name != "Text") txt.text = resolved;
@@ -244,6 +246,7 @@ namespace ValheimPinSize
 						resolved = tryResolve;
 				}
 			} catch { }
+			TabLabel = resolved;
 			foreach (var txt in TabButton.GetComponentsInChildren<TMP_Text>(true))
 				if (txt.name != "KeyHint" && txt.name != "Text") txt.text = resolved;
 			foreach (var txt in TabButton.GetComponentsInChildren<Text>(true))
@@ -251,14 +254,14 @@ namespace ValheimPinSize
 		}
 		/// <summary>
 		/// This runs every frame while the page object is active and rewrites TMP labels to the
-		/// English literal.
+		/// last resolved tab label.
 		/// </summary>
 		private void Update()
 		{
 			if (TabButton != null)
 			{
 				foreach (var txt in TabButton.GetComponentsInChildren<TMP_Text>(true))
-					if (txt.name != "KeyHint" && txt.name != "Text" && txt.text != "Pin Size") txt.text = "Pin Size";
+					if (txt.name != "KeyHint" && txt.name != "Text" && txt.text != TabLabel) txt.text = TabLabel;
 			}
 		}
 
@@ -382,15 +385,14 @@ namespace ValheimPinSize
 			// Fix any remaining placeholder text in tab button - skip Selected children
 			foreach (var txt in tabButtonObj.GetComponentsInChildren<TMP_Text>(true))
 			{
-				// This writes the English literal over every text not under a "Selected" ancestor,
-				// including those just set to tabLabel.
+				// This writes tabLabel over every text not under a "Selected" ancestor.
 				if (!IsUnder(txt.transform, "Selected"))
-					txt.text = "Pin Size";
+					txt.text = tabLabel;
 			}
 			foreach (var txt in tabButtonObj.GetComponentsInChildren<Text>(true))
 			{
 				if (!IsUnder(txt.transform, "Selected"))
-					txt.text = "Pin Size";
+					txt.text = tabLabel;
 			}
 
 			// Create page content
