@@ -292,9 +292,9 @@ namespace ValheimPinSize
 			try { BuildTab(__instance); } catch { }
 		}
 
-		private static void BuildTab(Settings __instance)
+		private static void BuildTab(Settings settings)
 		{
-			var tabHandler = __instance.GetComponentInChildren<TabHandler>();
+			var tabHandler = settings.GetComponentInChildren<TabHandler>();
 			// The first tab supplies the button and page geometry used as templates.
 			if (tabHandler == null || tabHandler.m_tabs.Count == 0) return;
 
@@ -307,7 +307,7 @@ namespace ValheimPinSize
 
 			// Grab template text for labels
 			TMP_Text templateText = null;
-			foreach (var txt in __instance.GetComponentsInChildren<TMP_Text>(true))
+			foreach (var txt in settings.GetComponentsInChildren<TMP_Text>(true))
 			{
 				// The first non-empty text outside any button serves as the plain label style.
 				if (txt.GetComponentInParent<UnityEngine.UI.Button>(true) != null) continue;
@@ -326,7 +326,7 @@ namespace ValheimPinSize
 			UnityEngine.UI.Button rightTemplate = null;
 			UnityEngine.UI.Button fallbackTemplate = null;
 
-			foreach (var btn in __instance.GetComponentsInChildren<UnityEngine.UI.Button>(true))
+			foreach (var btn in settings.GetComponentsInChildren<UnityEngine.UI.Button>(true))
 			{
 				if (tabButtons.Contains(btn)) continue;
 				string n = btn.name.ToLowerInvariant();
@@ -354,7 +354,7 @@ namespace ValheimPinSize
 
 			// Get the SettingsTabs list for adding our tab script
 			var tabsField = AccessTools.Field(typeof(Settings), "SettingsTabs");
-			var tabsList = tabsField != null ? tabsField.GetValue(__instance) as IList : null;
+			var tabsList = tabsField != null ? tabsField.GetValue(settings) as IList : null;
 			if (tabsList == null) return;
 
 			// Clone template tab button
@@ -460,7 +460,7 @@ namespace ValheimPinSize
 			tabsList.Add(pinTab);
 			var onSettingChanged = AccessTools.Method(typeof(Settings), "OnSharedSettingChanged");
 			if (onSettingChanged != null)
-				pinTab.SharedSettingChanged += (Action<string, int>)Delegate.CreateDelegate(typeof(Action<string, int>), __instance, onSettingChanged);
+				pinTab.SharedSettingChanged += (Action<string, int>)Delegate.CreateDelegate(typeof(Action<string, int>), settings, onSettingChanged);
 		}
 
 		private static void AddCheckboxRow(Transform parent, TMP_Text textTemplate, UnityEngine.UI.Button leftTemplate, UnityEngine.UI.Button rightTemplate, string title, ConfigEntry<bool> setting)
