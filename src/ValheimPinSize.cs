@@ -482,7 +482,7 @@ namespace ValheimPinSize
 
 			var titleObj = UnityEngine.Object.Instantiate(textTemplate.gameObject, rowObj.transform, false);
 			titleObj.name = "CheckboxTitle";
-			Strip(titleObj);
+			StripTooltips(titleObj);
 			StripRootLayout(titleObj);
 			titleObj.GetComponent<TMP_Text>().text = title;
 			var titleElement = titleObj.AddComponent<LayoutElement>();
@@ -504,7 +504,7 @@ namespace ValheimPinSize
 				checkboxObj.AddComponent<UnityEngine.UI.Button>().onClick = new UnityEngine.UI.Button.ButtonClickedEvent();
 			}
 			checkboxObj.name = "ZoomCheckbox";
-			Strip(checkboxObj);
+			StripTooltips(checkboxObj);
 			StripRootLayout(checkboxObj);
 
 			var cbButton = checkboxObj.GetComponent<UnityEngine.UI.Button>();
@@ -573,7 +573,7 @@ namespace ValheimPinSize
 			// Label - stretch to fill
 			var titleObj = UnityEngine.Object.Instantiate(textTemplate.gameObject, rowObj.transform, false);
 			titleObj.name = "Title";
-			Strip(titleObj);
+			StripTooltips(titleObj);
 			StripRootLayout(titleObj);
 			titleObj.GetComponent<TMP_Text>().text = title;
 			var titleElement = titleObj.AddComponent<LayoutElement>();
@@ -583,7 +583,7 @@ namespace ValheimPinSize
 			// Left arrow - fixed size 32x32
 			var leftObj = UnityEngine.Object.Instantiate(leftTemplate.gameObject, rowObj.transform, false);
 			leftObj.name = "Minus";
-			Strip(leftObj);
+			StripTooltips(leftObj);
 			StripRootLayout(leftObj);
 			var leftButton = leftObj.GetComponent<UnityEngine.UI.Button>();
 			// Replacing onClick drops the template's listeners, so a click runs only the handlers
@@ -601,7 +601,7 @@ namespace ValheimPinSize
 			// Value - fixed minimum width, right-aligned
 			var valueObj = UnityEngine.Object.Instantiate(textTemplate.gameObject, rowObj.transform, false);
 			valueObj.name = "Value";
-			Strip(valueObj);
+			StripTooltips(valueObj);
 			StripRootLayout(valueObj);
 			var valueText = valueObj.GetComponent<TMP_Text>();
 			valueText.alignment = TextAlignmentOptions.Right;
@@ -614,7 +614,7 @@ namespace ValheimPinSize
 			// Right arrow - fixed size 32x32
 			var rightObj = UnityEngine.Object.Instantiate(rightTemplate.gameObject, rowObj.transform, false);
 			rightObj.name = "Plus";
-			Strip(rightObj);
+			StripTooltips(rightObj);
 			StripRootLayout(rightObj);
 			var rightButton = rightObj.GetComponent<UnityEngine.UI.Button>();
 			rightButton.onClick = new UnityEngine.UI.Button.ButtonClickedEvent();
@@ -674,7 +674,7 @@ namespace ValheimPinSize
 		/// Matching by type name needs no compile-time reference to the tooltip type. Inactive
 		/// children are included too.
 		/// </summary>
-		private static void Strip(GameObject obj)
+		private static void StripTooltips(GameObject obj)
 		{
 			foreach (var comp in obj.GetComponentsInChildren<UnityEngine.Component>(true))
 			{
