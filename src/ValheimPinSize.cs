@@ -544,13 +544,13 @@ namespace ValheimPinSize
 			if (cbText != null) { cbText.text = setting.Value ? "✓" : ""; cbText.fontSize = 24; }
 			else if (cbUiText != null) { cbUiText.text = setting.Value ? "✓" : ""; }
 
-			var cbWidth2 = checkboxObj.AddComponent<LayoutElement>();
-			cbWidth2.minWidth = 48;
-			cbWidth2.minHeight = 48;
-			cbWidth2.preferredWidth = 48;
-			cbWidth2.preferredHeight = 48;
-			cbWidth2.flexibleWidth = 0;
-			cbWidth2.flexibleHeight = 0;
+			var cbWidth = checkboxObj.AddComponent<LayoutElement>();
+			cbWidth.minWidth = 48;
+			cbWidth.minHeight = 48;
+			cbWidth.preferredWidth = 48;
+			cbWidth.preferredHeight = 48;
+			cbWidth.flexibleWidth = 0;
+			cbWidth.flexibleHeight = 0;
 		}
 
 		private static void AddStepperRow(Transform parent, TMP_Text textTemplate, UnityEngine.UI.Button leftTemplate, UnityEngine.UI.Button rightTemplate, string rowName, string title, ConfigEntry<float> setting)
