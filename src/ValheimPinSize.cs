@@ -210,11 +210,11 @@ namespace ValheimPinSize
 					var locMethod = inst?.GetType().GetMethod("Localize", new[] { typeof(string) });
 					if (locMethod != null)
 					{
-						string tryResolve = locMethod.Invoke(inst, new object[] { "$mod_pinsize_tab_name" }) as string;
+						string localized = locMethod.Invoke(inst, new object[] { "$mod_pinsize_tab_name" }) as string;
 						// A result equal to the key itself is treated as unresolved, and the
 						// English literal stays.
-						if (!string.IsNullOrEmpty(tryResolve) && tryResolve != "$mod_pinsize_tab_name")
-							resolved = tryResolve;
+						if (!string.IsNullOrEmpty(localized) && localized != "$mod_pinsize_tab_name")
+							resolved = localized;
 					}
 					TabLabel = resolved;
 					// Children named KeyHint or Text are left as they are.
@@ -241,9 +241,9 @@ namespace ValheimPinSize
 				var locMethod = inst?.GetType().GetMethod("Localize", new[] { typeof(string) });
 				if (locMethod != null)
 				{
-					string tryResolve = locMethod.Invoke(inst, new object[] { "$mod_pinsize_tab_name" }) as string;
-					if (!string.IsNullOrEmpty(tryResolve) && tryResolve != "$mod_pinsize_tab_name")
-						resolved = tryResolve;
+					string localized = locMethod.Invoke(inst, new object[] { "$mod_pinsize_tab_name" }) as string;
+					if (!string.IsNullOrEmpty(localized) && localized != "$mod_pinsize_tab_name")
+						resolved = localized;
 				}
 			} catch { }
 			TabLabel = resolved;
